@@ -60,10 +60,9 @@ namespace A3TOW
             play.Enabled = false;
             cancel.Enabled = false;
 
-            string approvedPublishJson = @"<RSAKeyValue><Modulus>6bB2lXrz7sv0oqxGfxVEjTLeBHexfLE0xK9IOSiydGZXDuEAYGKPcrblrafVwQAB0JYqFrzrtpCPIwEOakWvxSBEFw0tQHJX28RywvatVeqIjZQPCKFO3czdV0e6HY97uK8b2f2bMuQgtw73Z4vLJ6pVbx2qLZAEtzJP9CLu3eWwWSv9eJwxdSQl86dTFembXTH6tRvzG5Q/g9XcSzxS+9S+W/nR/KNcoQkmhdLc1bFko5iP6I+1MBqmJKQNE2N0cYabuBUk//11zLPo5y5q1iJeGfLztmxVgueat6xu4g44CCMyJ4fX7WRvgIZk96ZdwZZMPVo5YIANITOxxOnxZVwG3qmrlneWhlwmUkUz3MtqCXlB1FfOgiT87cGOmF2hqsz+MNKNBuCgoT44EWDxMxfn2VCC8B93oKAAVr5h3ZibmC8lTUDNYWEu+shJDDufSeTgN2Ew3PSNkU5A1F79PadKtdh/3gAjA9wW4pD6Y3yCGt+cwY80NCMINoCyFkUR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
             // The installer works under the user's local application data folder and is given the
             // same XML-form RSA key that Run passes to SignedRelease.Parse.
-            engine = new Installer(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "A3 TOW New World", "LauncherData"), approvedPublishJson);
+            engine = new Installer(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "A3 TOW New World", "LauncherData"), Trust.PublicKey);
             // ReportProgress throws InvalidOperationException unless WorkerReportsProgress is
             // true.
             worker = new BackgroundWorker { WorkerReportsProgress = true };
@@ -110,10 +109,9 @@ namespace A3TOW
 
         void Run(object sender, DoWorkEventArgs e)
         {
-            string approvedPublishJson = @"<RSAKeyValue><Modulus>6bB2lXrz7sv0oqxGfxVEjTLeBHexfLE0xK9IOSiydGZXDuEAYGKPcrblrafVwQAB0JYqFrzrtpCPIwEOakWvxSBEFw0tQHJX28RywvatVeqIjZQPCKFO3czdV0e6HY97uK8b2f2bMuQgtw73Z4vLJ6pVbx2qLZAEtzJP9CLu3eWwWSv9eJwxdSQl86dTFembXTH6tRvzG5Q/g9XcSzxS+9S+W/nR/KNcoQkmhdLc1bFko5iP6I+1MBqmJKQNE2N0cYabuBUk//11zLPo5y5q1iJeGfLztmxVgueat6xu4g44CCMyJ4fX7WRvgIZk96ZdwZZMPVo5YIANITOxxOnxZVwG3qmrlneWhlwmUkUz3MtqCXlB1FfOgiT87cGOmF2hqsz+MNKNBuCgoT44EWDxMxfn2VCC8B93oKAAVr5h3ZibmC8lTUDNYWEu+shJDDufSeTgN2Ew3PSNkU5A1F79PadKtdh/3gAjA9wW4pD6Y3yCGt+cwY80NCMINoCyFkUR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
             // Any exception from fetching or parsing ends the pass, and Complete receives it as
             // e.Error.
-            var signed = SignedRelease.Parse(Transport.FetchManifest(), approvedPublishJson);
+            var signed = SignedRelease.Parse(Transport.FetchManifest(), Trust.PublicKey);
             // For an unpublished release nothing is installed; Complete shows the manifest's
             // message instead.
             if (!signed.Data.available) { e.Result = signed; return; }
